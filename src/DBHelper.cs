@@ -15,6 +15,7 @@ public static class DBHelper
     //表示是否开户ADO.Net的链接池
     public static bool EnableConnectionPool = NH.GetAppSetting("EnableConnectionPool") == "1";
     private static Dictionary<string, DataAccess> ThreadDataAccess = null;
+    private static readonly object ThreadLock = new object();
 
     
     public delegate DataAccess GetDB();
@@ -68,19 +69,22 @@ public static class DBHelper
                     var fakeSession = (System.Threading.Thread.CurrentThread.ManagedThreadId + "");
                     if (!fakeSession.IsEmpty())
                     {
-                        // The shared dictionary is created lazily and accessed without a lock, so
-                        // concurrent first calls from different threads can race here.
-                        if (ThreadDataAccess == null)
+                        // The shared dictionary is created lazily under a lock, so concurrent first
+                        // calls from different threads keep each other's entries.
+                        lock (ThreadLock)
                         {
-                            ThreadDataAccess = new Dictionary<string, DataAccess>();
+                            if (ThreadDataAccess == null)
+                            {
+                                ThreadDataAccess = new Dictionary<string, DataAccess>();
+                            }
+                            // A cached connection that was closed by hand is replaced, so callers on
+                            // this thread never get a closed one back.
+                            if (!ThreadDataAccess.ContainsKey(fakeSession)||ThreadDataAccess[fakeSession].dbcon.State== ConnectionState.Closed)
+                            {
+                                ThreadDataAccess[fakeSession] = new DataAccess(null,null,null, false);
+                            }
+                            return ThreadDataAccess[fakeSession];
                         }
-                        // A cached connection that was closed by hand is replaced, so callers on
-                        // this thread never get a closed one back.
-                        if (!ThreadDataAccess.ContainsKey(fakeSession)||ThreadDataAccess[fakeSession].dbcon.State== ConnectionState.Closed)
-                        {
-                            ThreadDataAccess[fakeSession] = new DataAccess(null,null,null, false);
-                        }
-                        return ThreadDataAccess[fakeSession];
                     }
                     
                     "当前WebService服务中无法使用上下文对象(HttpContext),请修改配置或使用其他方式访问数据层!".Error();
@@ -100,10 +104,8 @@ public static class DBHelper
 
                     if (da.dbcon.State == ConnectionState.Closed) //曾手工关闭过连接。
                     {
-
-                        // The replacement is returned but not written back to Items, so each later
-                        // call in this request sees the closed one and creates another.
                         da = new DataAccess(null, null, null, false);
+                        HttpContext.Current.Items["DS"] = da;
 
 
                     }
@@ -222,7 +224,8 @@ public static class DBHelper
     public static bool DeleteRowByID(string tabName, string fieldName, object fieldValue)
     {
         if (string.IsNullOrWhiteSpace(tabName) || string.IsNullOrWhiteSpace(fieldName)) { return false; }
-        // No row-count check is visible here; what the bool means depends on RunQuery.
+        // Deletes only when exactly one row matches.
+        if (GetRowByID(tabName, fieldName, fieldValue).Rows.Count != 1) { return false; }
         StringBuilder sb = new StringBuilder("delete from ").Append(tabName).Append(" where ").Append(fieldName).Append("=?");
         List<dsParams> pars = new List<dsParams>();
         pars.Add(new dsParams("", fieldValue));

@@ -107,6 +107,7 @@ public sealed class DataAccess : IDisposable
             fc = new DbFactory(ParseContype(Contype));
             dbcon = fc.GetConnection(ConnectString);
             dbcon.Open();
+            DsLicense();
         }
         catch (EX se)
         {
@@ -484,7 +485,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
             {
                 cmd.Connection = dbcon;
                 cmd.CommandType = cmdtype;
-                string curDbType = ConfigurationManager.AppSettings["DbType"].ToUpper();
+                string curDbType = Dbtype;
                 if (curDbType == "SQL")//去掉带go的执行
                 {
                     if (l_dp != null)
@@ -529,7 +530,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
     /// <param name="sql"></param>
     public static void ExecuteSqlWithGoUseTran(string sql)
     {
-        using (SqlConnection conn = new SqlConnection(""))
+        using (SqlConnection conn = new SqlConnection(ConfigurationManager.AppSettings["DbConnectionString"]))
         {
             conn.Open();
             SqlCommand cmd = new SqlCommand();
@@ -953,7 +954,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
     /// <param name="sqlstr">SQL语句</param>
     /// <param name="idname">SQL语句中行索引的列名，对带orber by的SQL语句进行处理时传入该参数</param>
     /// <returns></returns>
-    public string datapagerSql(int pageindex, int pagesize, string sqlstr, string idname)
+    public string datapagerSql(int pageindex, int pagesize, string sqlstr, string idname = null)
     {
         string sql = "";
         if (!string.IsNullOrEmpty(sqlstr))
@@ -1392,7 +1393,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
         }
         else if (Dbtype == "MYSQL")
         {
-            sb.Append("isnull");
+            sb.Append("ifnull");
         }
         return sb.ToString();
     }
@@ -1614,7 +1615,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
     }
     static string IsParalleAble = null;
 
-    static Boolean IsConnectionPool = false;
+    Boolean IsConnectionPool = false;
     
     public bool passFlag
     {//是否通过

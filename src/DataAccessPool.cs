@@ -56,9 +56,10 @@ public class DataAccessPool
             DataAccess da = null;
             while (DsQueue >= DAPoolQty)
             {
-                da = new DataAccess(null, null, null, false);
+                System.Threading.Monitor.Wait(obj, 100);
             }
             DsQueue += 1;
+            da = new DataAccess(null, null, null, false);
             return da;
         }
     }
@@ -70,6 +71,8 @@ public class DataAccessPool
         }
     }
 }
+namespace GARLAZA
+{
 public class dsParams
 {
     public string paramsname = string.Empty;
@@ -79,6 +82,7 @@ public class dsParams
         paramsname = _paramsname;
         paramsvalue = _paramsvalue;
     }
+}
 }
 
 public class TransParams
@@ -96,7 +100,7 @@ public class TransParams
     /// 是否位于执行用一个事务中
     /// </summary>
     public bool IsUnderTrans = false;
-    public TransParams(string _sql, List<dsParams> _l_dp, bool _CheckEffectRow = false, string errmsg = "", CommandType _cmdtype = CommandType.Text)
+    public TransParams(string _sql, List<dsParams> _l_dp = null, bool _CheckEffectRow = false, string errmsg = "", CommandType _cmdtype = CommandType.Text)
     {
         sql = _sql;
         l_dp = _l_dp;

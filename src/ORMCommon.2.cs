@@ -15,4 +15,12 @@ public static partial class ORMCommon
         if(l_mc != null) return makeexp(new List<MemoryCondition>() { l_mc });
         else return PredicateExtensions.True<DataRow>();
     }
+
+    /// <summary>
+    /// makeexp<T>'s rules over a DataRow's columns; DBNull and a missing column read as null.
+    /// </summary>
+    public static Expression<Func<DataRow, bool>> makeexp(this IList<MemoryCondition> l_mc)
+    {
+        return makeexp<DataRow>(l_mc, (row, field) => row.Table.Columns.Contains(field) ? row[field] : null);
+    }
 }

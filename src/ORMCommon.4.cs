@@ -20,14 +20,11 @@ public static partial class ORMCommon
             if (l_mc == null) return predicate;
             foreach (var mm in l_mc)
             {
-                if (!string.IsNullOrEmpty(mm.Field))
+                // An unknown field name skips the condition silently; its subCondition still applies.
+                if (!string.IsNullOrEmpty(mm.Field) && typeof(T).GetProperty(mm.Field) != null)
                 {
                     // Looks up a public instance property by exact, case-sensitive name.
                     PropertyInfo info = typeof(T).GetProperty(mm.Field);
-                    // An unknown field name skips the whole condition silently. Any subCondition
-                    // attached to this entry is skipped too, because continue bypasses that block
-                    // below.
-                    if (info == null) continue;
                     Expression<Func<T, bool>> item = null;
                     switch (mm.Type)
                     {
@@ -107,32 +104,32 @@ public static partial class ORMCommon
                             switch (mm.Operator)
                             {
                                 case MOperator.Equal:
-                                    // Unboxing requires mm.value to be a boxed int exactly. A
-                                    // long, short or numeric string throws InvalidCastException.
-                                    i32 = (int)mm.value;
+                                    // Convert.ToInt32 takes any numeric value, such as the long
+                                    // that a condition read from JSON holds.
+                                    i32 = Convert.ToInt32(mm.value);
                                     // The property value is cast to int?, so a null field compares
                                     // as null. Equality and ordering then give false, while !=
                                     // gives true.
                                     item = o => (int?)info.GetValue(o, null) == i32;
                                     break;
                                 case MOperator.NotEqual:
-                                    i32 = (int)mm.value;
+                                    i32 = Convert.ToInt32(mm.value);
                                     item = o => (int?)info.GetValue(o, null) != i32;
                                     break;
                                 case MOperator.LargeThan:
-                                    i32 = (int)mm.value;
+                                    i32 = Convert.ToInt32(mm.value);
                                     item = o => (int?)info.GetValue(o, null) > i32;
                                     break;
                                 case MOperator.LargeEqualThan:
-                                    i32 = (int)mm.value;
+                                    i32 = Convert.ToInt32(mm.value);
                                     item = o => (int?)info.GetValue(o, null) >= i32;
                                     break;
                                 case MOperator.LessThan:
-                                    i32 = (int)mm.value;
+                                    i32 = Convert.ToInt32(mm.value);
                                     item = o => (int?)info.GetValue(o, null) < i32;
                                     break;
                                 case MOperator.LessEqualThan:
-                                    i32 = (int)mm.value;
+                                    i32 = Convert.ToInt32(mm.value);
                                     item = o => (int?)info.GetValue(o, null) <= i32;
                                     break;
                                 case MOperator.In:
@@ -358,5 +355,111 @@ public static partial class ORMCommon
                 }
             }
             return predicate;
+    }
+
+    /// <summary>
+    /// makeexp<T>'s rules over records whose fields are read by name (a DataRow's column, a
+    /// dictionary's key): DBNull and a missing field read as null, and a value of another type
+    /// than the condition's is read through Convert.
+    /// </summary>
+    internal static Expression<Func<T, bool>> makeexp<T>(this IList<MemoryCondition> l_mc, Func<T, string, object> read)
+    {
+        Expression<Func<T, bool>> predicate = PredicateExtensions.True<T>();
+        if (l_mc == null) return predicate;
+        foreach (var mm in l_mc)
+        {
+            if (!string.IsNullOrEmpty(mm.Field))
+            {
+                string field = mm.Field;
+                Func<T, object> get = o => { object v = read(o, field); return v is DBNull ? null : v; };
+                Func<T, bool> test = null;
+                switch (mm.Type)
+                {
+                    case MType.Mstring:
+                        test = StringTest<T>(mm, o => get(o) == null ? null : Convert.ToString(get(o)));
+                        break;
+                    case MType.Mint:
+                        test = ValueTest<T, int>(mm, o => get(o) == null ? (int?)null : Convert.ToInt32(get(o)), v => Convert.ToInt32(v), Fint_null, v => v);
+                        break;
+                    case MType.Mdatetime:
+                        test = ValueTest<T, DateTime>(mm, o => get(o) == null ? (DateTime?)null : Convert.ToDateTime(get(o)), v => Convert.ToDateTime(v), s => Fdatetime(s), v => v.HasValue ? v.Value.Date : v);
+                        break;
+                    case MType.Mdouble:
+                        test = ValueTest<T, double>(mm, o => get(o) == null ? (double?)null : Convert.ToDouble(get(o)), v => Convert.ToDouble(v), Fdouble_null<T>, v => v);
+                        break;
+                    case MType.Mdecimal:
+                        test = ValueTest<T, decimal>(mm, o => get(o) == null ? (decimal?)null : Convert.ToDecimal(get(o)), v => Convert.ToDecimal(v), Fdecimal_null, v => v);
+                        break;
+                }
+                if (test != null)
+                {
+                    Expression<Func<T, bool>> item = o => test(o);
+                    if (mm.Logic == MLogic.And) predicate = predicate.And(item);
+                    else predicate = predicate.Or(item);
+                }
+            }
+            if (mm.subCondition != null && mm.subCondition.l_Condition.Count > 0)
+            {
+                if (mm.subCondition.toParentLogic == MLogic.And)
+                    predicate = predicate.And(makeexp<T>(mm.subCondition.l_Condition, read));
+                if (mm.subCondition.toParentLogic == MLogic.Or)
+                    predicate = predicate.Or(makeexp<T>(mm.subCondition.l_Condition, read));
+            }
+        }
+        return predicate;
+    }
+
+    /// <summary>
+    /// makeexp<T>'s string operators: null and empty fields fail the positive ones and pass the negative ones.
+    /// </summary>
+    private static Func<T, bool> StringTest<T>(MemoryCondition mm, Func<T, string> get)
+    {
+        string value = mm.value as string;
+        string[] strs = value.Split(new char[] { ',' });
+        Func<string, bool> test = null;
+        bool passEmpty = false;
+        switch (mm.Operator)
+        {
+            case MOperator.Like: test = s => s.IndexOf(value) >= 0; break;
+            case MOperator.NotLike: test = s => s.IndexOf(value) < 0; passEmpty = true; break;
+            case MOperator.Equal: test = s => s.Equals(value); break;
+            case MOperator.NotEqual: test = s => !s.Equals(value); passEmpty = true; break;
+            case MOperator.LargeThan: test = s => s.CompareTo(value) > 0; break;
+            case MOperator.LargeEqualThan: test = s => s.CompareTo(value) >= 0; break;
+            case MOperator.LessThan: test = s => s.CompareTo(value) < 0; break;
+            case MOperator.LessEqualThan: test = s => s.CompareTo(value) <= 0; break;
+            case MOperator.In: test = s => strs.Contains(s); break;
+            case MOperator.NotIn: test = s => !strs.Contains(s); passEmpty = true; break;
+            case MOperator.LikeIn: test = s => strs.Any(o1 => s.IndexOf("[" + o1 + "]") >= 0); break;
+            case MOperator.NotLikeIn: test = s => !strs.Any(o1 => s.IndexOf("[" + o1 + "]") >= 0); passEmpty = true; break;
+            case MOperator.Between: test = s => s.CompareTo(strs[0]) >= 0 && s.CompareTo(strs[1]) <= 0; break;
+        }
+        if (test == null) return null;
+        return o => { string s = get(o); return string.IsNullOrEmpty(s) ? passEmpty : test(s); };
+    }
+
+    /// <summary>
+    /// makeexp<T>'s numeric and date operators over nullable values: Between is half-open, and
+    /// Equal, NotEqual, In and NotIn compare key(field) (the calendar day for dates).
+    /// </summary>
+    private static Func<T, bool> ValueTest<T, V>(MemoryCondition mm, Func<T, V?> get, Func<object, V> one, Func<string, V?> parse, Func<V?, V?> key)
+        where V : struct, IComparable<V>
+    {
+        Func<V?, V?, int?> cmp = (a, b) => a.HasValue && b.HasValue ? a.Value.CompareTo(b.Value) : (int?)null;
+        V? x;
+        V?[] arr;
+        switch (mm.Operator)
+        {
+            case MOperator.Equal: x = key(one(mm.value)); return o => key(get(o)).Equals(x);
+            case MOperator.NotEqual: x = key(one(mm.value)); return o => !key(get(o)).Equals(x);
+            case MOperator.LargeThan: x = one(mm.value); return o => cmp(get(o), x) > 0;
+            case MOperator.LargeEqualThan: x = one(mm.value); return o => cmp(get(o), x) >= 0;
+            case MOperator.LessThan: x = one(mm.value); return o => cmp(get(o), x) < 0;
+            case MOperator.LessEqualThan: x = one(mm.value); return o => cmp(get(o), x) <= 0;
+            case MOperator.In: arr = InArray((string)mm.value, parse); return o => get(o).HasValue && arr.Contains(key(get(o)));
+            case MOperator.NotIn: arr = InArray((string)mm.value, parse); return o => !get(o).HasValue || !arr.Contains(key(get(o)));
+            case MOperator.Between: arr = InArray((string)mm.value, parse); return o => cmp(get(o), arr[0]) >= 0 && cmp(get(o), arr[1]) < 0;
+            default: return null;
+        }
     }
 }

@@ -395,23 +395,23 @@ public static partial class ORMCommon
 
         using (DataAccess chk = new DataAccess())
         {
-            sql += getwhere(Condition, ref flag);
+            sql += getwhere(Condition, ref flag, out List<dsParams> l_dp);
             try
             {
                 if (showtotal && isPager)
                 {
-                    mr.recordcount = int.Parse(chk.GetStringValue("select count(1) from (" + sql + ")  a", null, CommandType.Text));
+                    mr.recordcount = int.Parse(chk.GetStringValue("select count(1) from (" + sql + ")  a", l_dp, CommandType.Text));
                     mr.pagecount = (int)Math.Floor((double)(mr.recordcount / pagesize));
                 }
 
                 if (sp != null && Regex.IsMatch(sp.Field ?? "", @"^[A-Za-z0-9_\.]+$"))
-                    sql += " order by " + sp.Field + (sp.SortDirection == SortDirect.Asc ? "" : " desc ");
+                    sql += " order by " + sp.Field + (sp.SortDirection == Direction.ASC ? "" : " desc ");
 
                 if (isPager)
                 {
                     sql = chk.datapagerSql(pageno, pagesize, sql);
                 }
-                mr.result = chk.GetTable(sql, null, null, CommandType.Text);
+                mr.result = chk.GetTable(sql, l_dp, null, CommandType.Text);
                 mr.result.TableName = "Data";
             }
             catch (Exception e)
@@ -437,5 +437,115 @@ public static partial class ORMCommon
         return mr;
     }
 
+    /// <summary>
+    /// 查询条件转为SQL（与makeexp<T>在内存中的含义相同），条件值作为?参数放入l_dp
+    /// flag == "false"：query已写入where EB_ISDELETE = '0'，条件以 and 连接
+    /// </summary>
+    private static string getwhere(IList<MemoryCondition> Condition, ref string flag, out List<dsParams> l_dp)
+    {
+        l_dp = new List<dsParams>();
+        string where = getwhere(Condition, l_dp);
+        if (where == null) return "";
+        return (flag == "false" ? " and " : " where ") + where;
+    }
 
+    /// <summary>
+    /// 按列表顺序折叠条件（起始为永真），子条件组以toParentLogic连接；没有任何条件时返回null
+    /// </summary>
+    private static string getwhere(IList<MemoryCondition> Condition, List<dsParams> l_dp)
+    {
+        string predicate = null;
+        if (Condition == null) return predicate;
+        foreach (var mm in Condition)
+        {
+            if (Regex.IsMatch(mm.Field ?? "", @"^[A-Za-z0-9_\.]+$"))
+            {
+                string item = getwhereitem(mm, l_dp);
+                if (item != null)
+                    predicate = "(" + (predicate ?? "1=1") + (mm.Logic == MLogic.And ? " and " : " or ") + item + ")";
+            }
+            if (mm.subCondition != null && mm.subCondition.l_Condition.Count > 0)
+            {
+                string sub = getwhere(mm.subCondition.l_Condition, l_dp);
+                if (sub != null)
+                    predicate = "(" + (predicate ?? "1=1") + (mm.subCondition.toParentLogic == MLogic.And ? " and " : " or ") + sub + ")";
+            }
+        }
+        return predicate;
+    }
+
+    /// <summary>
+    /// 一个条件的SQL；该类型不支持的运算符返回null
+    /// </summary>
+    private static string getwhereitem(MemoryCondition mm, List<dsParams> l_dp)
+    {
+        string f = mm.Field;
+        Func<object, string> p = v => { l_dp.Add(new dsParams("", v)); return "?"; };
+        Func<IEnumerable<object>, string> ps = vs => string.Join(",", vs.Select(p).ToArray());
+        Func<string, string> like = v => p("%" + Regex.Replace(v, @"[!%_\[]", "!$0") + "%");
+        if (mm.Type == MType.Mstring)
+        {
+            string value = mm.value as string;
+            string[] strs = value.Split(new char[] { ',' });
+            // 非空字符串：null与空串不满足；取反的运算符让null与空串通过
+            string full = f + " like '_%' and ", empty = f + " is null or " + f + " not like '_%' or ";
+            switch (mm.Operator)
+            {
+                case MOperator.Like: return "(" + full + f + " like " + like(value) + " escape '!')";
+                case MOperator.NotLike: return "(" + empty + f + " not like " + like(value) + " escape '!')";
+                case MOperator.Equal: return "(" + full + f + " = " + p(value) + ")";
+                case MOperator.NotEqual: return "(" + empty + f + " <> " + p(value) + ")";
+                case MOperator.LargeThan: return "(" + full + f + " > " + p(value) + ")";
+                case MOperator.LargeEqualThan: return "(" + full + f + " >= " + p(value) + ")";
+                case MOperator.LessThan: return "(" + full + f + " < " + p(value) + ")";
+                case MOperator.LessEqualThan: return "(" + full + f + " <= " + p(value) + ")";
+                case MOperator.In: return "(" + full + f + " in (" + ps(strs) + "))";
+                case MOperator.NotIn: return "(" + empty + f + " not in (" + ps(strs) + "))";
+                case MOperator.LikeIn: return "(" + full + "(" + string.Join(" or ", strs.Select(s => f + " like " + like("[" + s + "]") + " escape '!'").ToArray()) + "))";
+                case MOperator.NotLikeIn: return "(" + empty + "(" + string.Join(" and ", strs.Select(s => f + " not like " + like("[" + s + "]") + " escape '!'").ToArray()) + "))";
+                case MOperator.Between: return "(" + full + f + " >= " + p(strs[0]) + " and " + f + " <= " + p(strs[1]) + ")";
+                default: return null;
+            }
+        }
+        Func<object, object> one;
+        Func<string, object> parse;
+        switch (mm.Type)
+        {
+            case MType.Mint: one = v => Convert.ToInt32(v); parse = s => Fint_null(s); break;
+            case MType.Mdouble: one = v => Convert.ToDouble(v); parse = s => Fdouble_null<object>(s); break;
+            case MType.Mdecimal: one = v => Convert.ToDecimal(v); parse = s => Fdecimal_null(s); break;
+            case MType.Mdatetime: one = v => Convert.ToDateTime(v); parse = s => Fdatetime(s); break;
+            default: return null;
+        }
+        if (mm.Type == MType.Mdatetime)
+        {
+            // 日期的等于、不等于、In、NotIn按日历日比较；带时间的In项不会匹配
+            Func<DateTime, string> day = d => "(" + f + " >= " + p(d.Date) + " and " + f + " < " + p(d.Date.AddDays(1)) + ")";
+            switch (mm.Operator)
+            {
+                case MOperator.Equal: return day(Convert.ToDateTime(mm.value));
+                case MOperator.NotEqual: return "(" + f + " is null or not " + day(Convert.ToDateTime(mm.value)) + ")";
+                case MOperator.In:
+                case MOperator.NotIn:
+                    string[] days = InArray((string)mm.value, Fdatetime).Where(d => d == d.Date).Select(day).ToArray();
+                    string any = days.Length == 0 ? "1=0" : "(" + string.Join(" or ", days) + ")";
+                    return mm.Operator == MOperator.In ? any : "(" + f + " is null or not " + any + ")";
+            }
+        }
+        switch (mm.Operator)
+        {
+            case MOperator.Equal: return f + " = " + p(one(mm.value));
+            case MOperator.NotEqual: return "(" + f + " is null or " + f + " <> " + p(one(mm.value)) + ")";
+            case MOperator.LargeThan: return f + " > " + p(one(mm.value));
+            case MOperator.LargeEqualThan: return f + " >= " + p(one(mm.value));
+            case MOperator.LessThan: return f + " < " + p(one(mm.value));
+            case MOperator.LessEqualThan: return f + " <= " + p(one(mm.value));
+            case MOperator.In: return f + " in (" + ps(InArray((string)mm.value, parse)) + ")";
+            case MOperator.NotIn: return "(" + f + " is null or " + f + " not in (" + ps(InArray((string)mm.value, parse)) + "))";
+            case MOperator.Between:
+                object[] range = InArray((string)mm.value, parse);
+                return "(" + f + " >= " + p(range[0]) + " and " + f + " < " + p(range[1]) + ")";
+            default: return null;
+        }
+    }
 }

@@ -129,5 +129,10 @@ namespace GARLAZA
         {
             return EX.Error(value, msg, errcode, exStr, nickname, group, showErrorInfo);
         }
+
+        public static EX Error(this string msg, string errcode = "1", string exStr = null, string nickname = null, string group = null, bool showErrorInfo = true)
+        {
+            return EX.Error(msg, errcode, exStr, nickname, group, showErrorInfo);
+        }
     }
 }

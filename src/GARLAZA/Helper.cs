@@ -255,7 +255,7 @@ namespace GARLAZA
             using (var Conn = DBHelper.dataaccess)
             {
                 string table = typeof(T).Name;
-                string[] pkkeys = ORMCommon.TableNameAndPK[table];
+                string[] pkkeys = global::ORMCommon.TableNameAndPK[table];
                 PropertyInfo[] ps = typeof(T).GetProperties();
                 List<GARLAZA.dsParams> param = new List<GARLAZA.dsParams>();
                 string sql = $"select 1 from {table} where ";

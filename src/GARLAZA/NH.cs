@@ -184,7 +184,7 @@ namespace GARLAZA
         /// </summary>
         /// <param name="obj"></param>
         /// <returns></returns>
-        public static string str(object obj, string defaultValue = null)
+        public static string str(this object obj, string defaultValue = null)
         {
             return notNull(obj) ? obj + "" : (defaultValue ?? "");
         }
@@ -211,7 +211,7 @@ namespace GARLAZA
         }
 
         /// <summary>
-        /// 兼容多种数据库的分页sql（区分MySql,Oracle,Polar与其它数据库）
+        /// 兼容多种数据库的分页sql（区分Oracle,Polar与其它数据库）
         /// </summary>
         /// <param name="tableName"></param>
         /// <param name="fields"></param>
@@ -227,7 +227,7 @@ namespace GARLAZA
             {
                 w = "where " + whereStr;
             }
-            if (da.DBType.IsIn("MYSQL", "ORACLE", "POLAR"))
+            if (da.DBType.IsIn("ORACLE", "POLAR"))
             {
                 return @"SELECT * FROM (SELECT ROW_NUMBER () OVER (order by " + orderStr + ") row_, "
                                             + tmpFields + @"  FROM " + tableName + @" a "

@@ -18,5 +18,13 @@ namespace GARLAZA
             // A null condition yields an always-true predicate, so every record passes.
             return PredicateExtensions.True<Dictionary<string, object>>();
         }
+
+        /// <summary>
+        /// makeexp<T>'s rules over a dictionary's keys; a missing key reads as null.
+        /// </summary>
+        public static Expression<Func<Dictionary<string, object>, bool>> DynamicExp(this IList<MemoryCondition> l_mc)
+        {
+            return global::ORMCommon.makeexp<Dictionary<string, object>>(l_mc, (row, field) => row.ContainsKey(field) ? row[field] : null);
+        }
     }
 }
