@@ -29,6 +29,7 @@ namespace BackEnd.Tests
             var ex = Assert.Throws<EX>(() => EX.Error("broken", "E9"));
             Assert.Equal("E9", ex.Code);
             Assert.Equal("broken", ex.Content);
+            Assert.Contains("ErrorsCarryCodeContentAndFunction", ex.Func);
             Assert.Equal("broken", ex.Message);
             Assert.Equal("E9", (string)ex.GetJson()["Code"]);
             Assert.Equal(JTokenType.Array, ex.GetJson()["Path"].Type);
