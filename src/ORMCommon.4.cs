@@ -20,11 +20,11 @@ public static partial class ORMCommon
             if (l_mc == null) return predicate;
             foreach (var mm in l_mc)
             {
-                // An unknown field name skips the condition silently; its subCondition still applies.
-                if (!string.IsNullOrEmpty(mm.Field) && typeof(T).GetProperty(mm.Field) != null)
+                // Looks up a public instance property by exact, case-sensitive name. An unknown
+                // field name skips the condition silently; its subCondition still applies.
+                PropertyInfo info = string.IsNullOrEmpty(mm.Field) ? null : typeof(T).GetProperty(mm.Field);
+                if (info != null)
                 {
-                    // Looks up a public instance property by exact, case-sensitive name.
-                    PropertyInfo info = typeof(T).GetProperty(mm.Field);
                     Expression<Func<T, bool>> item = null;
                     switch (mm.Type)
                     {
@@ -376,19 +376,19 @@ public static partial class ORMCommon
                 switch (mm.Type)
                 {
                     case MType.Mstring:
-                        test = StringTest<T>(mm, o => get(o) == null ? null : Convert.ToString(get(o)));
+                        test = StringTest<T>(mm, o => { object v = get(o); return v == null ? null : Convert.ToString(v); });
                         break;
                     case MType.Mint:
-                        test = ValueTest<T, int>(mm, o => get(o) == null ? (int?)null : Convert.ToInt32(get(o)), v => Convert.ToInt32(v), Fint_null, v => v);
+                        test = ValueTest<T, int>(mm, get, Convert.ToInt32, Fint_null, v => v);
                         break;
                     case MType.Mdatetime:
-                        test = ValueTest<T, DateTime>(mm, o => get(o) == null ? (DateTime?)null : Convert.ToDateTime(get(o)), v => Convert.ToDateTime(v), s => Fdatetime(s), v => v.HasValue ? v.Value.Date : v);
+                        test = ValueTest<T, DateTime>(mm, get, Convert.ToDateTime, s => Fdatetime(s), v => v.HasValue ? v.Value.Date : v);
                         break;
                     case MType.Mdouble:
-                        test = ValueTest<T, double>(mm, o => get(o) == null ? (double?)null : Convert.ToDouble(get(o)), v => Convert.ToDouble(v), Fdouble_null<T>, v => v);
+                        test = ValueTest<T, double>(mm, get, Convert.ToDouble, Fdouble_null<T>, v => v);
                         break;
                     case MType.Mdecimal:
-                        test = ValueTest<T, decimal>(mm, o => get(o) == null ? (decimal?)null : Convert.ToDecimal(get(o)), v => Convert.ToDecimal(v), Fdecimal_null, v => v);
+                        test = ValueTest<T, decimal>(mm, get, Convert.ToDecimal, Fdecimal_null, v => v);
                         break;
                 }
                 if (test != null)
@@ -439,12 +439,14 @@ public static partial class ORMCommon
     }
 
     /// <summary>
-    /// makeexp<T>'s numeric and date operators over nullable values: Between is half-open, and
-    /// Equal, NotEqual, In and NotIn compare key(field) (the calendar day for dates).
+    /// makeexp<T>'s numeric and date operators over nullable values: the field and the condition's
+    /// value are read through one converter, Between is half-open, and Equal, NotEqual, In and
+    /// NotIn compare key(field) (the calendar day for dates).
     /// </summary>
-    private static Func<T, bool> ValueTest<T, V>(MemoryCondition mm, Func<T, V?> get, Func<object, V> one, Func<string, V?> parse, Func<V?, V?> key)
+    private static Func<T, bool> ValueTest<T, V>(MemoryCondition mm, Func<T, object> read, Func<object, V> one, Func<string, V?> parse, Func<V?, V?> key)
         where V : struct, IComparable<V>
     {
+        Func<T, V?> get = o => { object v = read(o); return v == null ? (V?)null : one(v); };
         Func<V?, V?, int?> cmp = (a, b) => a.HasValue && b.HasValue ? a.Value.CompareTo(b.Value) : (int?)null;
         V? x;
         V?[] arr;
