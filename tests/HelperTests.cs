@@ -58,6 +58,8 @@ namespace BackEnd.Tests
             Assert.Equal("abc", "abcdef".SubstringEx(0, 3));
             Assert.Equal("ab", "ab".SubstringEx(0, 3));
             Assert.Equal("", ((string)null).SubstringEx(0, 3));
+            Assert.Equal("cdef", "abcdef".SubstringEx(2, 10));
+            Assert.Equal("ef", "abcdef".SubstringEx(4, 3));
             Assert.Equal("Or", MLogic.Or.GetStr());
             Assert.True(" ".IsEmpty());
             Assert.Equal("d", " ".IfEmpty("d"));
@@ -198,6 +200,9 @@ namespace BackEnd.Tests
             Assert.Equal("<r><a>1</a></r>", "<r><a>1</a></r>".ObjectToXml().XmlToString());
             string xml = d.ObjectToXmlString();
             Assert.Contains("<Name>n</Name>", xml);
+            Assert.Equal(when, xml.XmlToObject<Dated>().When);
+            var back = new List<Dated> { new Dated { Name = "a" }, d }.ObjectToXmlString().XmlToList<Dated>();
+            Assert.Equal(new[] { "a", "n" }, back.Select(x => x.Name));
             Assert.Equal(when, "<Dated><Name>n</Name><When>2020-03-04T05:06:07</When></Dated>".XmlToObject<Dated>().When);
             Assert.Equal("b", "<ArrayOfDated><Dated><Name>a</Name></Dated><Dated><Name>b</Name></Dated></ArrayOfDated>".XmlToList<Dated>()[1].Name);
 

@@ -25,7 +25,7 @@ namespace GARLAZA
         public static string SubstringEx(this string str, int startIndex, int length)
         {
             string text = str.IfEmpty("");
-            int num = text.Length;
+            int num = text.Length - startIndex;
             return (num > length) ? text.Substring(startIndex, length) : text.Substring(startIndex, num);
         }
 

@@ -261,7 +261,7 @@ namespace GARLAZA.Transform
         /// <returns></returns>
         public static List<T> XmlToList<T>(this string xml)
         {
-            using (Stream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)))
+            using (TextReader stream = new StringReader(xml))
             {
                 using (XmlReader reader = XmlReader.Create(stream))
                 {
@@ -279,7 +279,7 @@ namespace GARLAZA.Transform
         /// <returns></returns>
         public static T XmlToObject<T>(this string xml)
         {
-            using (Stream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)))
+            using (TextReader stream = new StringReader(xml))
             {
                 using (XmlReader reader = XmlReader.Create(stream))
                 {
