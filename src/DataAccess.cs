@@ -77,7 +77,7 @@ public sealed class DataAccess : IDisposable
             Dbtype = _Dbtype ?? ConfigurationManager.AppSettings["DbType"].ToUpper();
             Contype = _Contype ?? ConfigurationManager.AppSettings["DbConnectionType"].ToUpper();
 
-            if (NH.GetAppSetting("DbEncrypt") == "1")
+            if (_ConnectString == null && NH.GetAppSetting("DbEncrypt") == "1")
             {
                 String str = NH.GetAppSetting("DbConnectionString");
                 EX.Error(str.IsEmpty(), "连接字符串为空", "1");
@@ -138,6 +138,7 @@ public sealed class DataAccess : IDisposable
             }
         }
         DataAccessClose();
+        GC.SuppressFinalize(this);
     }
 
     public string DBType
@@ -291,7 +292,7 @@ public sealed class DataAccess : IDisposable
             List<TransParams> l_tp = new List<TransParams>();
             foreach (var s in l_sql)
             {
-                l_tp.Add(new TransParams(s));
+                l_tp.Add(new TransParams(s, null, false, "", cmdtype));
             }
             return TransRunQuery(l_tp, cmdtype);
         }
@@ -632,7 +633,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
             case "ORACLE": if (Contype == "ODBC") response = new OdbcParameter(param.paramsname, param.paramsvalue); else response = new OleDbParameter(param.paramsname, param.paramsvalue); break;
             case "MYSQL": response = new MySqlParameter(param.paramsname, param.paramsvalue); break;
             case "POLAR": response = new POLARDBParameter(param.paramsname, param.paramsvalue); break;
-            default: if (Contype == "ODBC") response = new OdbcParameter(param.paramsname, param.paramsvalue); else response = new OleDbParameter(param.paramsname, param.paramsvalue); break;
+            default: if (Contype == "ODBC") response = new OdbcParameter(param.paramsname, param.paramsvalue); else if (Contype == "MYSQL") response = new MySqlParameter(param.paramsname, param.paramsvalue); else response = new OleDbParameter(param.paramsname, param.paramsvalue); break;
         }
 
         if (response.Value != null)
@@ -790,7 +791,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
         if (NH.IsIn(Dbtype, "ORACLE", "POLAR"))
             sqlstring = "select * from (" + sqlstring + ") where rownum = 1";
         else if (Dbtype == "SQL")
-            sqlstring = "select top 1 * from (" + sqlstring + ")";
+            sqlstring = "select top 1 * from (" + sqlstring + ") TMPTABLE_T";
         DataTable dt = GetTable(sqlstring);
         dt.Clear();
         return dt;
@@ -811,7 +812,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
                     }
                     else if (Dbtype == "SQL")
                     {
-                        return "CONVERT(varchar(20),'" + dt + "',20)";
+                        return "CONVERT(varchar(20),'" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "',20)";
                     }
                     else if (Dbtype == "H2")
                     {
@@ -882,7 +883,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
             }
             else if (Dbtype == "SQL")
             {
-                return "cast(" + data + " as int)";
+                return "cast(" + data + " as decimal(19,6))";
             }
             else if (Dbtype == "MYSQL")
             {
@@ -970,7 +971,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
             {
                 if (sqlstr.Contains(" order by ") && !sqlstr.Contains("TOP 100 PERCENT"))
                 {
-                    sqlstr = sqlstr.Insert(sqlstr.IndexOf("select", 0, 20) + 6, " TOP 100 PERCENT ");
+                    sqlstr = sqlstr.Insert(sqlstr.IndexOf("select", 0, 20, StringComparison.OrdinalIgnoreCase) + 6, " TOP 100 PERCENT ");
                 }
                 if (!string.IsNullOrEmpty(idname))
                 {
@@ -1194,7 +1195,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
                     PropertyInfo p = objTp.GetProperty(dr.GetUpName(j));
                     if (p != null)
                     {
-                        if (!(dr[j] is DBNull)) p.SetValue(tObj, Convert.ChangeType(dr[j], p.PropertyType), null);
+                        if (!(dr[j] is DBNull)) p.SetValue(tObj, Convert.ChangeType(dr[j], Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType), null);
                     }
                 }
 
@@ -1237,7 +1238,7 @@ l_tp.Where(o => !o.IsUnderTrans && o.AC != null).ToList().ForEach(o => {
                     PropertyInfo p = objTp.GetProperty(dr.GetUpName(j));
                     if (p != null)
                     {
-                        if (!(dr[j] is DBNull)) p.SetValue(tObj, Convert.ChangeType(dr[j], p.PropertyType), null);
+                        if (!(dr[j] is DBNull)) p.SetValue(tObj, Convert.ChangeType(dr[j], Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType), null);
                     }
                 }
                 reslist.Add(tObj);

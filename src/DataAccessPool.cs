@@ -38,10 +38,11 @@ public class DataAccessPool
                 }
                 catch
                 {
-                    if (da.dbcon.State == ConnectionState.Closed)
+                    if (da.dbcon.State != ConnectionState.Closed)
                     {
-                        da.dbcon.Open();
+                        da.dbcon.Close();
                     }
+                    da.dbcon.Open();
                 }
             }
             da.SetOpen("tt87651988");
@@ -65,9 +66,12 @@ public class DataAccessPool
     }
     public static void DeQueue()
     {
-        if (DsQueue > 0)
+        lock (obj)
         {
-            DsQueue -= 1;
+            if (DsQueue > 0)
+            {
+                DsQueue -= 1;
+            }
         }
     }
 }

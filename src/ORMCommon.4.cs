@@ -16,7 +16,7 @@ public static partial class ORMCommon
     /// </summary>
     public static Expression<Func<T, bool>> makeexp<T>(this IList<MemoryCondition> l_mc)
     {
-            Expression<Func<T, bool>> predicate = PredicateExtensions.True<T>();
+            Expression<Func<T, bool>> start = PredicateExtensions.True<T>(), predicate = start;
             if (l_mc == null) return predicate;
             foreach (var mm in l_mc)
             {
@@ -58,13 +58,13 @@ public static partial class ORMCommon
                                 case MOperator.LargeThan:
                                     // Strings are ordered by CompareTo, which uses the current
                                     // culture, not ordinal order.
-                                    item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) == 1;
+                                    item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) > 0;
                                     break;
                                 case MOperator.LargeEqualThan:
                                     item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) >= 0;
                                     break;
                                 case MOperator.LessThan:
-                                    item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) == -1;
+                                    item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) < 0;
                                     break;
                                 case MOperator.LessEqualThan:
                                     item = o => !string.IsNullOrEmpty((string)info.GetValue(o, null)) && ((string)info.GetValue(o, null)).CompareTo(value) <= 0;
@@ -326,9 +326,10 @@ public static partial class ORMCommon
                     // condition is dropped without error.
                     if (item != null)
                     {
-                        // Any Logic other than And is treated as Or. The condition is applied to
+                        // The first condition starts the predicate whatever its Logic; after it, any
+                        // Logic other than And is treated as Or. The condition is applied to
                         // everything accumulated so far, not only to the previous entry.
-                        if (mm.Logic == MLogic.And) predicate = predicate.And(item);
+                        if (mm.Logic == MLogic.And || predicate == start) predicate = predicate.And(item);
                         else predicate = predicate.Or(item);
                     }
                 }
@@ -349,7 +350,7 @@ public static partial class ORMCommon
                         // A toParentLogic that is neither And nor Or drops the group silently.
                         if (mm.subCondition.toParentLogic == MLogic.Or)
                         {
-                            predicate = predicate.Or(makeexp<T>(mm.subCondition.l_Condition));
+                            predicate = predicate == start ? predicate.And(makeexp<T>(mm.subCondition.l_Condition)) : predicate.Or(makeexp<T>(mm.subCondition.l_Condition));
                         }
                     }
                 }
@@ -364,7 +365,7 @@ public static partial class ORMCommon
     /// </summary>
     internal static Expression<Func<T, bool>> makeexp<T>(this IList<MemoryCondition> l_mc, Func<T, string, object> read)
     {
-        Expression<Func<T, bool>> predicate = PredicateExtensions.True<T>();
+        Expression<Func<T, bool>> start = PredicateExtensions.True<T>(), predicate = start;
         if (l_mc == null) return predicate;
         foreach (var mm in l_mc)
         {
@@ -394,7 +395,7 @@ public static partial class ORMCommon
                 if (test != null)
                 {
                     Expression<Func<T, bool>> item = o => test(o);
-                    if (mm.Logic == MLogic.And) predicate = predicate.And(item);
+                    if (mm.Logic == MLogic.And || predicate == start) predicate = predicate.And(item);
                     else predicate = predicate.Or(item);
                 }
             }
@@ -403,7 +404,7 @@ public static partial class ORMCommon
                 if (mm.subCondition.toParentLogic == MLogic.And)
                     predicate = predicate.And(makeexp<T>(mm.subCondition.l_Condition, read));
                 if (mm.subCondition.toParentLogic == MLogic.Or)
-                    predicate = predicate.Or(makeexp<T>(mm.subCondition.l_Condition, read));
+                    predicate = predicate == start ? predicate.And(makeexp<T>(mm.subCondition.l_Condition, read)) : predicate.Or(makeexp<T>(mm.subCondition.l_Condition, read));
             }
         }
         return predicate;

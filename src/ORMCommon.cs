@@ -39,7 +39,7 @@ public static partial class ORMCommon
         {
             if (_TableNameAndPK == null)
             {
-                _TableNameAndPK = new Dictionary<string, string[]>();
+                Dictionary<string, string[]> tableNameAndPK = new Dictionary<string, string[]>();
                 foreach (Assembly mod in from s in AppDomain.CurrentDomain.GetAssemblies() where s.GetName().Name.IndexOf("Model") >= 0 select s)
                 {
                     try
@@ -47,10 +47,10 @@ public static partial class ORMCommon
                         using (StreamReader reader = new StreamReader(mod.GetManifestResourceStream(mod.GetManifestResourceNames().Where(s => s.IndexOf("TableCfg.xml") >= 0).FirstOrDefault())))
                         {
                             XElement x = XElement.Load(reader);
-                            foreach (var v in from s in x.Elements("Model").Select(s => s.Element("Table")) group s by s.Attribute("name") into s select s)
+                            foreach (var v in from s in x.Elements("Model").Select(s => s.Element("Table")) group s by (string)s.Attribute("name") into s select s)
                             {
-                                var pk = (from s in v select s.Attribute("pk").Value).Where(s => !string.IsNullOrEmpty(s)).FirstOrDefault();
-                                _TableNameAndPK.Add((string)v.Key, pk == null ? new string[0] : pk.Split(','));
+                                var pk = (from s in v select (string)s.Attribute("pk")).Where(s => !string.IsNullOrEmpty(s)).FirstOrDefault();
+                                tableNameAndPK.Add(v.Key, pk == null ? new string[0] : pk.Split(','));
                             }
                         }
                         break;
@@ -59,6 +59,7 @@ public static partial class ORMCommon
                     {
                     }
                 }
+                _TableNameAndPK = tableNameAndPK;
             }
             return _TableNameAndPK;
         }
@@ -173,7 +174,7 @@ public static partial class ORMCommon
             // 找属于写入字段列表中的列
             if (updatefields != null && updatefields.Length > 0)
             {
-                PropertyInfos = PropertyInfos.Where(s => updatefields.Contains(s.Name) || s.Name == "EB_Guid" || s.Name == "EB_MainGuid" || s.Name == "EB_IsDelete").ToArray();
+                PropertyInfos = PropertyInfos.Where(s => updatefields.Contains(s.Name) || pkNames.Contains(s.Name) || s.Name == "EB_Guid" || s.Name == "EB_MainGuid" || s.Name == "EB_IsDelete").ToArray();
             }
             for (int i = 0; i < list.Count; i++)
             {
@@ -450,7 +451,7 @@ public static partial class ORMCommon
     }
 
     /// <summary>
-    /// 按列表顺序折叠条件（起始为永真），子条件组以toParentLogic连接；没有任何条件时返回null
+    /// 按列表顺序折叠条件（第一个条件不论其Logic都作为起点），子条件组以toParentLogic连接；没有任何条件时返回null
     /// </summary>
     private static string getwhere(IList<MemoryCondition> Condition, List<dsParams> l_dp)
     {
@@ -462,13 +463,13 @@ public static partial class ORMCommon
             {
                 string item = getwhereitem(mm, l_dp);
                 if (item != null)
-                    predicate = "(" + (predicate ?? "1=1") + (mm.Logic == MLogic.And ? " and " : " or ") + item + ")";
+                    predicate = predicate == null ? item : "(" + predicate + (mm.Logic == MLogic.And ? " and " : " or ") + item + ")";
             }
             if (mm.subCondition != null && mm.subCondition.l_Condition.Count > 0)
             {
                 string sub = getwhere(mm.subCondition.l_Condition, l_dp);
                 if (sub != null)
-                    predicate = "(" + (predicate ?? "1=1") + (mm.subCondition.toParentLogic == MLogic.And ? " and " : " or ") + sub + ")";
+                    predicate = predicate == null ? sub : "(" + predicate + (mm.subCondition.toParentLogic == MLogic.And ? " and " : " or ") + sub + ")";
             }
         }
         return predicate;

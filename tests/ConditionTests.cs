@@ -52,6 +52,8 @@ namespace BackEnd.Tests
             {
                 { new[] { 2, 4 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.Like, "an"), C("QTY", MType.Mint, MOperator.Equal, 20, MLogic.Or) } },
                 { new[] { 2, 3, 4, 5 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.NotEqual, "apple") } },
+                { new[] { 1 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.Equal, "apple", MLogic.Or) } },
+                { new[] { 5 }, new List<MemoryCondition> { new MemoryCondition { Field = "", subCondition = new SubCondition { toParentLogic = MLogic.Or, l_Condition = { C("ID", MType.Mint, MOperator.Equal, 5) } } } } },
                 { new[] { 3 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.Equal, "it's") } },
                 { new[] { 1, 5 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.In, "apple,cherry") } },
                 { new[] { 1, 2 }, new List<MemoryCondition> { C("NAME", MType.Mstring, MOperator.Between, "apple,banana") } },

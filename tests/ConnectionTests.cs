@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using GARLAZA;
 using Runtime_Library;
 using Xunit;
@@ -32,6 +33,10 @@ namespace BackEnd.Tests
                 da.RunQuery("insert into c_odbc values (?,?)", NH.getParam(7, "seven"));
                 Assert.Equal("seven", da.GetStringValue("select name from c_odbc where id = ?", NH.getParam(7)));
             }
+            using (var da = new DataAccess("MARIADB", "MYSQL", Common.MySql))
+            {
+                Assert.Equal("seven", da.GetStringValue("select name from c_odbc where id = ?", NH.getParam(7)));
+            }
         }
 
         [Fact]
@@ -53,6 +58,24 @@ namespace BackEnd.Tests
                 Assert.Contains("SQL:", ex.Message);
                 Assert.Equal(2, da.GetInt("select count(*) from c_polar"));
             }
+
+            // Npgsql hands a pooled connection's reader on; a disposed instance's finalizer must not close it.
+            ReadThenDispose();
+            using (var da = new DataAccess("POLAR", "POLAR", Common.Polar))
+            using (var dr = da.FillReader("select id from c_polar order by id"))
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.True(dr.Read());
+                Assert.Equal(1, dr.GetInt32(0));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void ReadThenDispose()
+        {
+            using (var da = new DataAccess("POLAR", "POLAR", Common.Polar))
+                da.GetOneDimArray("select id from c_polar");
         }
 
         [Fact]

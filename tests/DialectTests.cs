@@ -48,13 +48,13 @@ namespace BackEnd.Tests
             {
                 Assert.Equal("to_date('2020-01-02 03:04:05','yyyy-MM-dd hh24:mi:ss')", oracle.parse("2020-01-02 03:04:05"));
                 Assert.Equal("date_format('2020-01-02 03:04:05', '%Y-%m-%d %T')", mysql.parse("2020-01-02 03:04:05"));
-                Assert.StartsWith("CONVERT(varchar(20),'", sql.parse("2020-01-02"));
+                Assert.Equal("CONVERT(varchar(20),'2020-01-02 00:00:00',20)", sql.parse("2020-01-02"));
                 Assert.Equal("'it’s'", mysql.parse(" it's "));
                 Assert.Equal("'1.5'", mysql.parse("1.5"));
                 Assert.Equal("null", mysql.parse(""));
                 Assert.Equal("'a’b'", mysql.parsetext("a'b"));
 
-                Assert.Equal(new[] { "to_number(-1.5)", "cast(-1.5 as int)", "convert('-1.5',decimal(19,6))" }, new[] { oracle.parseNumber("-1.5"), sql.parseNumber("-1.5"), mysql.parseNumber("-1.5") });
+                Assert.Equal(new[] { "to_number(-1.5)", "cast(-1.5 as decimal(19,6))", "convert('-1.5',decimal(19,6))" }, new[] { oracle.parseNumber("-1.5"), sql.parseNumber("-1.5"), mysql.parseNumber("-1.5") });
                 Assert.Contains("无法转化为一个有效的数值", Assert.ThrowsAny<Exception>(() => mysql.parseNumber("1.2.3")).Message);
                 Assert.True(mysql.IsNum(" -12.5 "));
                 Assert.False(mysql.IsNum("1-2"));
@@ -89,6 +89,7 @@ namespace BackEnd.Tests
                 Assert.Equal("select * from (select rownum r, ZZZZ.* from (" + src + ") ZZZZ) where r <= 4 and r > 2", oracle.datapagerSql(2, 2, src));
                 Assert.Contains("ROW_NUMBER() OVER(ORDER BY TMPTABLE1.id)", sql.datapagerSql(2, 2, src, "id"));
                 Assert.Contains("ORDER BY TMPTABLE1.tmpt", sql.datapagerSql(2, 2, src));
+                Assert.Contains("(select 1 a) TMPTABLE_T", Assert.ThrowsAny<Exception>(() => sql.GetTableClone("select 1 a")).Message);
                 Assert.Equal(src, mysql.datapagerSql(0, 2, src));
                 Assert.Equal("3", mysql.GetStringValue(mysql.datapagerSql(2, 2, src)));
 
@@ -113,6 +114,7 @@ namespace BackEnd.Tests
                 Assert.Equal(4, pars.Count);
                 Assert.Null(pars[1].paramsvalue);
                 Assert.Equal("b", pars[3].paramsvalue);
+                Assert.Equal(2, NH.getParam(new[] { 1, 2 })[1].paramsvalue);
             }
         }
     }

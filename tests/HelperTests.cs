@@ -9,6 +9,7 @@ using GARLAZA;
 using GARLAZA.Transform;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -74,7 +75,7 @@ namespace BackEnd.Tests
             Assert.Equal("v", seen);
             Assert.Equal("yes", true.TrueString("yes", "no"));
             Assert.Equal("no", false.TrueString("yes", "no"));
-            Assert.Equal("", false.TrueString("yes", "no", true));
+            Assert.Equal("yes", false.TrueString("yes", "no", true));
             Assert.Equal("", ((JToken)null).GetString());
             Assert.Equal("{\"a\": 1}", JObject.Parse("{\"a\":1}").GetString().Replace("\n", "").Replace("  ", ""));
             Assert.Equal("1-2", new[] { 1, 2 }.ContactStr(i => i.ToString(), "-"));
@@ -106,6 +107,7 @@ namespace BackEnd.Tests
             Assert.Throws<EX>(() => NH.DecimalTo62("-1"));
             Assert.Matches("^[0-9a-zA-Z]{2,20}$", NH.GetShortID());
             Assert.Equal("ababab", NH.RepeatString("ab", 3));
+            Assert.Equal("ab,ab,ab", NH.RepeatString("ab", 3, ","));
             Assert.True("aZ9".IsSimpleStr());
             Assert.False("a-b".IsSimpleStr());
             Assert.Equal("abc.txt", NH.FileFilterFileName("a:b/c*?.txt"));
@@ -138,12 +140,20 @@ namespace BackEnd.Tests
                 listener.Start();
                 var serve = Task.Run(() =>
                 {
-                    var ctx = listener.GetContext();
-                    byte[] body = System.Text.Encoding.UTF8.GetBytes("downloaded " + ctx.Request.Url.AbsolutePath);
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
+                    for (int i = 0; i < 4; i++)
+                    {
+                        var ctx = listener.GetContext();
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes("downloaded " + ctx.Request.Url.AbsolutePath);
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
                 });
-                Assert.True(NH.Download("http://127.0.0.1:" + port + "/file.txt", "/dl/", "file.txt"));
+                // A failed write gives its connection back, so later downloads still get one.
+                Directory.CreateDirectory(basedir + "/dl/busy");
+                for (int i = 0; i < 3; i++)
+                    Assert.ThrowsAny<Exception>(() => NH.Download("http://127.0.0.1:" + port + "/busy", "/dl/", "busy"));
+                var download = Task.Run(() => NH.Download("http://127.0.0.1:" + port + "/file.txt", "/dl/", "file.txt"));
+                Assert.True(download.Wait(5000) && download.Result);
                 serve.Wait(5000);
             }
             Assert.Equal("downloaded /file.txt", File.ReadAllText(basedir + "/dl/file.txt"));
@@ -191,12 +201,15 @@ namespace BackEnd.Tests
             Assert.Equal("{\"Name\":\"n\",\"When\":\"2020/03/04 05:06:07\"}", new Dated { Name = "n", When = when }.ObjectToJsonString_IgnoreNull());
             Assert.Equal("{\"Name\":\"n\",\"When\":\"2020-03-04T05:06:07\"}",
                 JsonConvert.SerializeObject(d, new JsonSerializerSettings { ContractResolver = new LogResolver() }));
+            Assert.Equal("{\"name\":\"n\"}", JsonConvert.SerializeObject(new Dated { Name = "n", Secret = "s" },
+                new JsonSerializerSettings { ContractResolver = new LogResolver { NamingStrategy = new CamelCaseNamingStrategy() }, DefaultValueHandling = DefaultValueHandling.Ignore }));
 
             Assert.Equal(2, (int)"{\"a\":[1,2]}".JsonToJson()["a"][1]);
             Assert.Equal("x", (string)"<r><a>x</a></r>".XmlToJson()["r"]["a"]);
             Assert.Equal("{\"r\":{\"a\":\"x\"}}", "<r><a>x</a></r>".XmlToXml().XmlToJsonString());
             Assert.Equal("<root><a>1</a></root>", "{\"a\":1}".JsonToXml().OuterXml);
             Assert.Equal("<list><item><a>1</a></item><item><a>2</a></item></list>", JArray.Parse("[{\"a\":1},{\"a\":2}]").JsonToXmlString("list", "item"));
+            Assert.Equal("<root><child>1</child><child>a</child></root>", JArray.Parse("[1,\"a\"]").JsonToXmlString());
             Assert.Equal("<r><a>1</a></r>", "<r><a>1</a></r>".ObjectToXml().XmlToString());
             string xml = d.ObjectToXmlString();
             Assert.Contains("<Name>n</Name>", xml);
@@ -222,21 +235,25 @@ namespace BackEnd.Tests
             public bool OK { get; set; }
             public char C { get; set; }
             public double RATE { get; set; }
+            public long BIG { get; set; }
+            public DayOfWeek DAY { get; set; }
         }
 
         [Fact]
         public void TransformTablesAndReadersToLists()
         {
             var dt = new DataTable();
-            foreach (var c in new[] { "ID", "NAME", "PRICE", "MADE", "OK", "C", "RATE", "OTHER" }) dt.Columns.Add(c);
-            dt.Rows.Add("1", "a", "2.5", "2020-01-02 03:04:05", "true", "x", "1.5", "o");
-            dt.Rows.Add("2", null, null, null, null, null, null, null);
+            foreach (var c in new[] { "ID", "NAME", "PRICE", "MADE", "OK", "C", "RATE", "OTHER", "BIG", "DAY" }) dt.Columns.Add(c);
+            dt.Rows.Add("1", "a", "2.5", "2020-01-02 03:04:05", "true", "x", "1.5", "o", "5000000000", "Friday");
+            dt.Rows.Add("2", null, null, null, null, null, null, null, null, null);
             var rows = dt.ToList<Row>(r => { r.NAME = r.NAME ?? "none"; return r; });
             Assert.Equal(2.5m, rows[0].PRICE);
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), rows[0].MADE);
             Assert.True(rows[0].OK);
             Assert.Equal('x', rows[0].C);
             Assert.Equal(1.5, rows[0].RATE);
+            Assert.Equal(5000000000L, rows[0].BIG);
+            Assert.Equal(DayOfWeek.Friday, rows[0].DAY);
             Assert.Equal("none", rows[1].NAME);
             Assert.Null(rows[1].PRICE);
             Assert.Equal(2, dt.Rows[1].ToObject<Row>().ID);
@@ -248,6 +265,7 @@ namespace BackEnd.Tests
                 var fromReader = reader.ToList<Row>();
                 Assert.Equal(new[] { 1, 2 }, fromReader.Select(r => r.ID));
                 Assert.Equal("a", fromReader[0].NAME);
+                Assert.Equal(5000000000L, fromReader[0].BIG);
             }
         }
     }

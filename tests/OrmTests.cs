@@ -70,6 +70,8 @@ namespace BackEnd.Tests
 
                     polar.TransRunQuery(row.OperationSQLParams<ORM_ITEM>(OperationEnum.UPDATEDIRECT));
                     Assert.Equal("stale", polar.GetStringValue("select name from orm_item where id = 1"));
+                    polar.TransRunQuery(new ORM_ITEM { ID = 1, NAME = "only" }.OperationSQLParams<ORM_ITEM>(OperationEnum.UPDATEDIRECT, "NAME"));
+                    Assert.Equal(new[] { "only", "two" }, polar.GetOneDimArray("select name from orm_item order by id"));
 
                     polar.TransRunQuery(new[] { new ORM_ITEM { ID = 2 } }.OperationSQLParams(OperationEnum.DELETE));
                     Assert.Equal(new[] { "1" }, polar.GetOneDimArray("select id from orm_item"));
@@ -114,6 +116,7 @@ namespace BackEnd.Tests
         {
             Assert.Equal(new[] { "ID", "CODE" }, ORMCommon.TableNameAndPK["t_cfg_item"]);
             Assert.Empty(ORMCommon.TableNameAndPK["t_cfg_log"]);
+            Assert.Empty(ORMCommon.TableNameAndPK["t_cfg_note"]);
 
             using (var da = new DataAccess())
             {

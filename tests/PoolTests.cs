@@ -39,6 +39,10 @@ namespace BackEnd.Tests
             Assert.NotNull(waiting.Result);
             for (int i = 0; i < 3; i++) DataAccessPool.DeQueue();
             Assert.Equal(0, DataAccessPool.DsQueue);
+
+            DataAccessPool.DsQueue = 200000;
+            Parallel.For(0, 200000, i => DataAccessPool.DeQueue());
+            Assert.Equal(0, DataAccessPool.DsQueue);
         }
     }
 }

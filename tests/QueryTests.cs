@@ -14,7 +14,7 @@ namespace BackEnd.Tests
         {
             public int ID { get; set; }
             public string NAME { get; set; }
-            public decimal PRICE { get; set; }
+            public decimal? PRICE { get; set; }
         }
 
         static DataAccess Open(string table)
@@ -155,7 +155,7 @@ namespace BackEnd.Tests
                 Assert.Null(da.GetObj<Item>("select id as ID from q_shapes where id = 9"));
 
                 Assert.Equal(3, da.GetJArray(sql).Count);
-                var items = da.GetList<Item>("select id as ID, name as NAME from q_shapes order by id");
+                var items = da.GetList<Item>("select id as ID, name as NAME, price as PRICE from q_shapes order by id");
                 Assert.Equal(new[] { "a", "b", null }, items.Select(i => i.NAME));
                 Assert.Equal(JTokenType.Null, da.GetList(sql)[2]["name"].Type);
 

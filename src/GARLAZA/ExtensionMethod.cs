@@ -91,7 +91,7 @@ namespace GARLAZA
         public static string TrueString(this bool value, string str, string falseString = "", bool un = false)
         {
             if (un)
-                return TrueString(value, str, "", false);
+                return TrueString(!value, str, "", false);
             else if (value)
                 return str;
             else

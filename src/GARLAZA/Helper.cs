@@ -208,7 +208,7 @@ namespace GARLAZA
             byte[] bLen = new byte[4];
             try
             {
-                fs = new System.IO.FileStream(iFile, System.IO.FileMode.Open);
+                fs = new System.IO.FileStream(iFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 zipStream = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress, true);
                 //后4位表示原文件大小
                 int posTotal = (int)fs.Length - 4;

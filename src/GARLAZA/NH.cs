@@ -60,7 +60,7 @@ namespace GARLAZA
             for (int i = 0; i < n; i++)
                 Buffer.BlockCopy(buffer, 0, output, i * buffer.Length * sizeof(char), buffer.Length * sizeof(char));
             if (join != null)
-                return String.Join(join, output);
+                return String.Join(join, Enumerable.Repeat(str, n));
             else
                 return new String(output);
         }
@@ -92,10 +92,10 @@ namespace GARLAZA
                 }
                 if (value[i].GetType().IsArray)
                 {
-                    var os = value[i] as object[];
+                    var os = (Array)value[i];
                     for (int j = 0; j < os.Length; j++)
                     {
-                        l_dp.Add(new dsParams("", os[j]));
+                        l_dp.Add(new dsParams("", os.GetValue(j)));
                     }
                 }
                 else
@@ -305,26 +305,27 @@ namespace GARLAZA
             bool result = false;
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "GET";
-            var response = (HttpWebResponse)request.GetResponse();
-            var stream = response.GetResponseStream();
-
-            byte[] buffer = new byte[10000];
-            var realSize = -1;
-            var basedir = AppDomain.CurrentDomain.BaseDirectory;
-            basedir = basedir.Substring(0, basedir.Length - 1);
-            Directory.CreateDirectory(Path.GetDirectoryName(basedir + path + fileName));
-            using (var sw = new FileStream(basedir + path + fileName, FileMode.Create, FileAccess.Write))
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var stream = response.GetResponseStream())
             {
-                while ((realSize = stream.Read(buffer, 0, buffer.Length)) > 0)
+                byte[] buffer = new byte[10000];
+                var realSize = -1;
+                var basedir = AppDomain.CurrentDomain.BaseDirectory;
+                basedir = basedir.Substring(0, basedir.Length - 1);
+                Directory.CreateDirectory(Path.GetDirectoryName(basedir + path + fileName));
+                using (var sw = new FileStream(basedir + path + fileName, FileMode.Create, FileAccess.Write))
                 {
-                    sw.Write(buffer, 0, realSize);
+                    while ((realSize = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        sw.Write(buffer, 0, realSize);
+                    }
+                    if (sw.Length > 0)
+                    {
+                        result = true;
+                    }
+                    sw.Flush();
+                    sw.Close();
                 }
-                if (sw.Length > 0)
-                {
-                    result = true;
-                }
-                sw.Flush();
-                sw.Close();
             }
             return result;
         }

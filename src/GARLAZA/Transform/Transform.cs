@@ -140,7 +140,7 @@ namespace GARLAZA.Transform
             if (jobj.GetType() == typeof(JObject))
             {
                 //如果最外層為{}沒有root，就是直接指定轉換，或已包含root、child
-                if (jobj[RootName] != null && jobj[RootName].GetType() == typeof(JObject) &&
+                if (((JObject)jobj).Count == 1 && jobj[RootName] != null && jobj[RootName].GetType() == typeof(JObject) &&
                     ((jobj[RootName][ChildName] != null && jobj[RootName][ChildName].GetType() == typeof(JArray)) || jobj[RootName][ChildName] == null)
                     )
                 {
@@ -155,7 +155,7 @@ namespace GARLAZA.Transform
                 StringBuilder sb = new StringBuilder("<" + RootName + ">");
                 foreach (JToken item in (JArray)jobj)
                 {
-                    sb.Append(JsonToXml(item, ChildName, "child").OuterXml);
+                    sb.Append((item is JValue ? JsonConvert.DeserializeXmlNode(new JObject(new JProperty(ChildName, item)).ToString()) : JsonToXml(item, ChildName, "child")).OuterXml);
                 }
                 sb.Append("</" + RootName + ">");
                 return XmlToXml(sb.ToString());
@@ -406,7 +406,7 @@ namespace GARLAZA.Transform
                 }
                 else if (property.PropertyType == typeof(DateTime) || property.PropertyType == typeof(DateTime?))
                 {
-                    DateTime value = DateTime.MinValue; DateTime.TryParse(strData, out value);
+                    DateTime value = DateTime.MinValue; if (dr[property.Name] is DateTime) value = (DateTime)dr[property.Name]; else DateTime.TryParse(strData, out value);
                     property.SetValue(item, value, null);
                 }
                 else if (property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?) || property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?))
@@ -418,6 +418,10 @@ namespace GARLAZA.Transform
                 {
                     char value = ' '; char.TryParse(strData, out value);
                     property.SetValue(item, value, null);
+                }
+                else if (System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).CanConvertFrom(typeof(string)))
+                {
+                    property.SetValue(item, System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(strData), null);
                 }
 
             }
@@ -468,7 +472,7 @@ namespace GARLAZA.Transform
                 }
                 else if (property.PropertyType == typeof(DateTime) || property.PropertyType == typeof(DateTime?))
                 {
-                    DateTime value = DateTime.MinValue; DateTime.TryParse(strData, out value);
+                    DateTime value = DateTime.MinValue; if (dr[property.Name] is DateTime) value = (DateTime)dr[property.Name]; else DateTime.TryParse(strData, out value);
                     property.SetValue(item, value, null);
                 }
                 else if (property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?) || property.PropertyType == typeof(bool) || property.PropertyType == typeof(bool?))
@@ -480,6 +484,10 @@ namespace GARLAZA.Transform
                 {
                     char value = ' '; char.TryParse(strData, out value);
                     property.SetValue(item, value, null);
+                }
+                else if (System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).CanConvertFrom(typeof(string)))
+                {
+                    property.SetValue(item, System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(strData), null);
                 }
 
             }
@@ -624,7 +632,7 @@ namespace GARLAZA.Transform
             var properties = base.CreateProperties(type, memberSerialization);
             return properties.Where(p =>
             {
-                var attributes = type.GetMember(p.PropertyName)[0].GetCustomAttributes(typeof(LogAttribute), false);
+                var attributes = type.GetMember(p.UnderlyingName)[0].GetCustomAttributes(typeof(LogAttribute), false);
                 foreach (LogAttribute attribute in attributes)
                 {
                     if (attribute.NoWrite)
